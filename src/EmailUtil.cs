@@ -33,9 +33,9 @@ namespace SVNLib
             smtp.EnableSsl = false;
             smtp.Host = MAIL_SERVER;
             smtp.Port = MAIL_PORT;
-            // Credentials is assigned after this line, so the explicit account below replaces the
-            // default credentials that this setting selects.
-            smtp.UseDefaultCredentials = true;
+            // The explicit account below is used, not the process's default credentials (which
+            // Mono does not implement).
+            smtp.UseDefaultCredentials = false;
             // 设定邮件发送方的Email帐号和密码  
             smtp.Credentials = new NetworkCredential(USER_NAME, PASS_WORD);
             mm = new MailMessage();

@@ -1,6 +1,7 @@
 using System;
 using System.Configuration;
 using System.Data.SqlClient;
+using System.Diagnostics;
 using System.IO;
 using Dapper;
 using SVNLib;
@@ -22,6 +23,11 @@ namespace SVNLib.Tests
         /// </summary>
         public static string Release { get; private set; }
 
+        /// <summary>
+        /// A committer known to dbo.UserInfo as 王五.
+        /// </summary>
+        public static string Author { get; } = "a" + Guid.NewGuid().ToString("N").Substring(0, 8);
+
         public static void Init()
         {
             AppConfig.projectName = "Test";
@@ -33,6 +39,7 @@ namespace SVNLib.Tests
             Release = TempDir();
             Project(Release + "/Web/Web.csproj", "<ProjectReference Include=\"..\\Lib\\Lib.csproj\" />");
             Project(Release + "/Lib/Lib.csproj", string.Empty);
+            Sql("INSERT INTO dbo.UserInfo(SVNName,RealName) VALUES (@SVNName,@RealName)", new { SVNName = Author, RealName = "王五" });
             Sql("UPDATE dbo.ProjectConfig SET SysStatus=0 WHERE Name=@Name", new { Name = "Test" });
             Sql("UPDATE dbo.ProjectRelease SET SysStatus=0");
             Sql("INSERT INTO dbo.ProjectConfig(Name,RepositoryUrl,RepositoryPath,LocalPath,NetCore,SysStatus) VALUES (@Name,@Url,@Path,@Local,1,1)",
@@ -41,13 +48,27 @@ namespace SVNLib.Tests
                 new { CsprojPath = Release + "/Web/Web.csproj", ReleaseName = "Web", LocalTest = TempDir(), StartRunDLL = "Web.dll" });
         }
 
+        private static string targetFramework;
+
         /// <summary>
-        /// Writes an SDK-style project file with the given items.
+        /// An SDK-style project with the given items, for the installed SDK's own framework, which
+        /// builds with no package.
         /// </summary>
+        public static string SdkProject(string items)
+        {
+            if (targetFramework == null)
+            {
+                var process = Process.Start(new ProcessStartInfo("dotnet", "--version") { UseShellExecute = false, RedirectStandardOutput = true });
+                targetFramework = "net" + process.StandardOutput.ReadToEnd().Split('.')[0] + ".0";
+                process.WaitForExit();
+            }
+            return "<Project Sdk=\"Microsoft.NET.Sdk\">\n  <PropertyGroup><TargetFramework>" + targetFramework + "</TargetFramework></PropertyGroup>\n  <ItemGroup>" + items + "</ItemGroup>\n</Project>\n";
+        }
+
         public static void Project(string file, string items)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(file));
-            File.WriteAllText(file, "<Project Sdk=\"Microsoft.NET.Sdk\">\n  <PropertyGroup><TargetFramework>netstandard2.0</TargetFramework></PropertyGroup>\n  <ItemGroup>" + items + "</ItemGroup>\n</Project>\n");
+            File.WriteAllText(file, SdkProject(items));
         }
 
         /// <summary>

@@ -4,7 +4,7 @@ set -e
 cd "$(dirname "$0")/.."
 bash stubs/hosts.sh
 dotnet build tests/SVNLib.Tests.csproj -nologo -v q
-export MONO_IOMAP=all LANG=zh_CN.UTF-8 DOTNET_CLI_UI_LANGUAGE=zh-Hans
+export MONO_IOMAP=all LANG=zh_CN.UTF-8 DOTNET_CLI_UI_LANGUAGE=zh-Hans PATH="/tmp/svnlib-hosts/bin:$PATH"
 runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 set +e
 mono "$runner" tests/bin/Debug/net48/SVNLib.Tests.dll -noshadow | tee /tmp/svnlib-tests.log

@@ -1,0 +1,23 @@
+CREATE TABLE IF NOT EXISTS monitor_loginfo (
+    logid BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+    logtype SMALLINT NOT NULL DEFAULT 0,
+    userid INT NOT NULL DEFAULT 0,
+    adminid INT NOT NULL DEFAULT 0,
+    assembly VARCHAR(200) NULL,
+    classname VARCHAR(200) NULL,
+    functionname VARCHAR(200) NULL,
+    usetimes INT NOT NULL DEFAULT 0,
+    logtime DATETIME NULL,
+    message TEXT NULL,
+    exception TEXT NULL,
+    remark VARCHAR(500) NULL,
+    logip VARCHAR(50) NULL,
+    serverip VARCHAR(50) NULL,
+    appid SMALLINT NOT NULL DEFAULT 0,
+    callappid SMALLINT NOT NULL DEFAULT 0,
+    errorcount INT NOT NULL DEFAULT 0,
+    status SMALLINT NOT NULL DEFAULT 0,
+    updatetime DATETIME NULL,
+    developer VARCHAR(50) NULL,
+    solutionremark VARCHAR(500) NULL
+) DEFAULT CHARSET=utf8mb4;
