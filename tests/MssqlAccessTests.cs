@@ -81,8 +81,8 @@ namespace SVNLib.Tests
             string dir = TestSetup.Release;
             new CsprojHandler().LoadAll(dir);
 
-            Assert.Equal("Web", CsprojHandler.ProjectDictionary[dir + "/Web/Web.csproj"].ReleaseName);
-            Assert.Equal(string.Empty, CsprojHandler.ProjectDictionary[dir + "/Lib/Lib.csproj"].ReleaseName);
+            Assert.Equal("Site" + TestSetup.RunId, CsprojHandler.ProjectDictionary[dir + "/Site.csproj"].ReleaseName);
+            Assert.Equal(string.Empty, CsprojHandler.ProjectDictionary[dir + "/Api/Api.csproj"].ReleaseName);
         }
     }
 }
