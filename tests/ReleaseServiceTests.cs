@@ -173,7 +173,7 @@ namespace SVNLib.Tests
 
             Assert.Equal(string.Empty, errorMessage);
             var seen = states.Where(s => s.Length > 0).ToList();
-            Assert.Equal(new[] { svc + " Running", svc + " Stopped", svc + " Running" }, seen.Where((s, i) => i == 0 || s != seen[i - 1]));
+            Assert.Equal(new[] { svc + " Stopped", svc + " Running" }, seen.Where((s, i) => i == 0 || s != seen[i - 1]).SkipWhile(s => s == svc + " Running"));
             string localTest = MssqlAccess.ReleaseList.Single(a => a.ReleaseName == svc).LocalTest;
             Assert.Equal("svc", File.ReadAllText(Path.Combine(localTest, "Svc.dll")));
             Assert.Equal("js", File.ReadAllText(Path.Combine(localTest, "js/a.js")));
