@@ -93,7 +93,7 @@ namespace SVNLib.Tests
         }
 
         [Fact]
-        public void StoredFilesAreReplayedAtTheirOwnRevisions()
+        public void StoredFilesAreReplayedAtTheirOwnRevisionsOverLocalEdits()
         {
             var commit = Commit(0, 2);
             db.AddPostCommitFile(new List<PostCommitFile>
@@ -101,6 +101,7 @@ namespace SVNLib.Tests
                 new PostCommitFile { Id = commit.Id, FilePath = "\\A.cs", Revision = 2, Time = DateTime.Now },
                 new PostCommitFile { Id = commit.Id, FilePath = "\\js\\a.js", Revision = 3, Time = DateTime.Now }
             });
+            File.WriteAllText(Path.Combine(TestSetup.Wc, "A.cs"), "local edit");
             string errorMessage = string.Empty;
 
             var files = new ReleaseService().GetFileByData(commit, TestSetup.Wc, ref errorMessage);
