@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using Xunit;
 
@@ -19,12 +20,7 @@ namespace SVNLib.Tests
         {
             RabbitMQClient.Send(key, new Result { StatusCode = 4, Message = "发布完成：Web" });
 
-            Result got = null;
-            for (int i = 0; i < 50 && got == null; i++)
-            {
-                RabbitMQClient.Get<Result>(key, r => { got = r; return true; });
-                Thread.Sleep(100);
-            }
+            Result got = TestSetup.Drain(key).Single();
             Assert.Equal(4, got.StatusCode);
             Assert.Equal("发布完成：Web", got.Message);
         }

@@ -31,24 +31,10 @@ namespace SVNLib.Tests
             return db.GetPostCommitList(new PostCommit { Id = id }).Single();
         }
 
-        /// <summary>
-        /// Takes every message waiting in the author's queue.
-        /// </summary>
-        private static List<Result> Drain()
-        {
-            var results = new List<Result>();
-            for (int empty = 0; empty < 5; empty++)
-            {
-                RabbitMQClient.Get<Result>(TestSetup.Author, r => { results.Add(r); empty = -1; return true; });
-                Thread.Sleep(50);
-            }
-            return results;
-        }
-
         [Fact]
         public void StartReleasesAnOkCommit()
         {
-            Drain();
+            TestSetup.Drain(TestSetup.Author);
             var commit = Commit(2);
 
             new ReleaseService().Start(commit);
@@ -63,19 +49,19 @@ namespace SVNLib.Tests
             Assert.True(File.Exists(FileHandler.GetReleaseFullDir(web) + "Web.dll"));
             Assert.True(File.Exists(Path.Combine(TestSetup.WebLocalTest, "Web.dll")));
             Assert.Equal("2", File.ReadAllText(Path.Combine(TestSetup.WebLocalTest, "js/a.js")));
-            Assert.Equal(new[] { 2, 2, 2, 4, 4 }, Drain().Select(a => a.StatusCode));
+            Assert.Equal(new[] { 2, 2, 2, 4, 4 }, TestSetup.Drain(TestSetup.Author).Select(a => a.StatusCode));
         }
 
         [Fact]
         public void MessageWithoutOkOrAllIsNotReleased()
         {
-            Drain();
+            TestSetup.Drain(TestSetup.Author);
             var commit = Commit(3);
 
             new ReleaseService().Start(commit);
 
             Assert.Equal(5, Row(commit.Id).Status);
-            Assert.Equal(new[] { 5, 4 }, Drain().Select(a => a.StatusCode));
+            Assert.Equal(new[] { 5, 4 }, TestSetup.Drain(TestSetup.Author).Select(a => a.StatusCode));
             Assert.Empty(db.GetPostCommitFileList(commit.Id));
         }
 

@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Configuration;
 using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using Dapper;
 using SVNLib;
 using Xunit;
@@ -157,6 +159,20 @@ namespace SVNLib.Tests
         {
             using (var conn = new SqlConnection(ConfigurationManager.ConnectionStrings["ReleaseDB"].ConnectionString))
                 conn.Execute(sql, param);
+        }
+
+        /// <summary>
+        /// Takes every message waiting in a queue.
+        /// </summary>
+        public static List<Result> Drain(string key)
+        {
+            var results = new List<Result>();
+            for (int empty = 0; empty < 5; empty++)
+            {
+                RabbitMQClient.Get<Result>(key, r => { results.Add(r); empty = -1; return true; });
+                Thread.Sleep(50);
+            }
+            return results;
         }
 
         public static string TempDir()

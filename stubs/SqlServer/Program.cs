@@ -156,7 +156,7 @@ namespace SqlServer
         {
             int start = BitConverter.ToInt32(message, 0);
             string sql = Encoding.Unicode.GetString(message, start, message.Length - start);
-            Execute(sql, new List<SQLiteParameter>(), reply, 0xFD);
+            Execute(sql, new List<KeyValuePair<string, object>>(), reply, 0xFD);
         }
 
         private static void Rpc(byte[] message, Writer reply)
@@ -175,13 +175,12 @@ namespace SqlServer
                 reader.Byte();
                 values.Add(new KeyValuePair<string, object>(name, reader.Value()));
             }
-            var parameters = values.Skip(2).Select(a => new SQLiteParameter(a.Key, a.Value ?? DBNull.Value)).ToList();
-            Execute((string)values[0].Value, parameters, reply, 0xFF);
+            Execute((string)values[0].Value, values.Skip(2).ToList(), reply, 0xFF);
             reply.Byte(0x79); reply.Int(0);
             reply.Done(0xFE, 0, 0, 0);
         }
 
-        private static void Execute(string sql, List<SQLiteParameter> parameters, Writer reply, byte doneToken)
+        private static void Execute(string sql, List<KeyValuePair<string, object>> parameters, Writer reply, byte doneToken)
         {
             List<string> statements = Split(sql);
             lock (DbLock)
@@ -194,7 +193,7 @@ namespace SqlServer
                         using (var command = new SQLiteCommand(Rewrite(statements[i]), db))
                         {
                             foreach (var p in parameters)
-                                command.Parameters.Add(new SQLiteParameter(p.ParameterName, p.Value));
+                                command.Parameters.Add(new SQLiteParameter(p.Key, p.Value ?? DBNull.Value));
                             using (SQLiteDataReader reader = command.ExecuteReader())
                             {
                                 if (reader.FieldCount > 0)
