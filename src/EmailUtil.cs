@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Net;
 using System.Net.Mail;
 using System.Text;
@@ -19,7 +20,6 @@ namespace SVNLib
         private const string MAIL_SERVER = "smtp.ym.163.com";
         private const int MAIL_PORT = 25;
         private const string USER_NAME = "release@mail.example";
-        private const string PASS_WORD = "<mail-password>";
         private const string FROM_DISPLAY_NAME = "Update Release";
 
         /// <summary>
@@ -30,14 +30,16 @@ namespace SVNLib
             smtp = new SmtpClient();
             smtp.DeliveryMethod = SmtpDeliveryMethod.Network;
             //设定服务器验证
-            smtp.EnableSsl = false;
+            // STARTTLS on port 25, so the account and the mail are not sent in the clear.
+            smtp.EnableSsl = true;
             smtp.Host = MAIL_SERVER;
             smtp.Port = MAIL_PORT;
             // The explicit account below is used, not the process's default credentials (which
             // Mono does not implement).
             smtp.UseDefaultCredentials = false;
             // 设定邮件发送方的Email帐号和密码  
-            smtp.Credentials = new NetworkCredential(USER_NAME, PASS_WORD);
+            // The password is the MailPassword setting, not built into the library.
+            smtp.Credentials = new NetworkCredential(USER_NAME, ConfigurationManager.AppSettings["MailPassword"]);
             mm = new MailMessage();
         }
 

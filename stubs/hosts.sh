@@ -4,7 +4,7 @@
 set -e
 export DEBIAN_FRONTEND=noninteractive
 need=""
-for p in locales mono-complete subversion libsqlite3-0 mariadb-server rabbitmq-server openssh-server python3-aiosmtpd; do
+for p in locales openssl ca-certificates mono-complete subversion libsqlite3-0 mariadb-server rabbitmq-server openssh-server python3-aiosmtpd; do
   dpkg -s "$p" >/dev/null 2>&1 || need="$need $p"
 done
 if [ -n "$need" ]; then
@@ -61,11 +61,21 @@ if ! answers 22; then
   wait_for 22 OpenSSH
 fi
 
-# SMTP: EmailUtil's server name points here; mail lands in the maildir $hosts/mail.
+# SMTP: EmailUtil's server name points here; mail lands in the maildir $hosts/mail. It asks for
+# STARTTLS with a certificate for that name, which the system and Mono's store trust, and for AUTH
+# with the account whose password is the MailPassword setting.
 grep -q 'smtp.ym.163.com' /etc/hosts || echo '127.0.0.1 smtp.ym.163.com' >> /etc/hosts
+tls=/etc/ssl/svnlib-smtp
+if [ ! -f "$tls/smtp.key" ]; then
+  mkdir -p "$tls"
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=smtp.ym.163.com \
+    -addext subjectAltName=DNS:smtp.ym.163.com -keyout "$tls/smtp.key" -out "$tls/smtp.crt" 2>/dev/null
+  cp "$tls/smtp.crt" /usr/local/share/ca-certificates/svnlib-smtp.crt
+  update-ca-certificates >/dev/null 2>&1
+fi
 if ! answers 25; then
-  setsid nohup /usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:25 -c aiosmtpd.handlers.Mailbox "$hosts/mail" \
-    </dev/null >"$hosts/smtp.log" 2>&1 &
+  setsid nohup /usr/bin/python3 stubs/smtp.py 127.0.0.1 25 "$hosts/mail" "$tls/smtp.crt" "$tls/smtp.key" \
+    release@mail.example '<mail-password>' </dev/null >"$hosts/smtp.log" 2>&1 &
   wait_for 25 SMTP
 fi
 
