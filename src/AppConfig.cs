@@ -25,7 +25,8 @@ namespace SVNLib
 
         /// <summary>
         /// The per-project keys are prefixed with projectName, so it must be assigned before this
-        /// runs; a missing or empty setting falls back to the built-in default.
+        /// runs; a missing or empty setting falls back to the built-in default, and the passwords,
+        /// which have none, stay empty.
         /// </summary>
         public static void Initialize()
         {
@@ -34,13 +35,13 @@ namespace SVNLib
             string sun = ConfigurationManager.AppSettings[projectName + "ServiceUserName"];
             serviceUserName = string.IsNullOrEmpty(sun) ? "svcuser" : sun;
             string sp = ConfigurationManager.AppSettings[projectName + "ServicePassword"];
-            servicePassword = string.IsNullOrEmpty(sp) ? "<service-password>" : sp;
+            servicePassword = string.IsNullOrEmpty(sp) ? string.Empty : sp;
             string ch = ConfigurationManager.AppSettings[projectName + "CoreHost"];
             coreHost = string.IsNullOrEmpty(ch) ? "203.0.113.124" : ch;
             string cun = ConfigurationManager.AppSettings[projectName + "CoreUserName"];
             coreUserName = string.IsNullOrEmpty(cun) ? "root" : cun;
             string cp = ConfigurationManager.AppSettings[projectName + "CorePassword"];
-            corePassword = string.IsNullOrEmpty(cp) ? "<core-password>" : cp;
+            corePassword = string.IsNullOrEmpty(cp) ? string.Empty : cp;
             string np = ConfigurationManager.AppSettings["NugetPackages"];
             nugetPackages = string.IsNullOrEmpty(np) ? @"D:\nuget\packages" : np;
             string hn = ConfigurationManager.AppSettings["RabbitMQHostName"];

@@ -19,6 +19,8 @@ namespace SVNLib.Tests
             AppConfig.projectName = "Unknown";
             AppConfig.Initialize();
             Assert.Equal("203.0.113.67", AppConfig.serviceHost);
+            Assert.Equal(string.Empty, AppConfig.servicePassword);
+            Assert.Equal(string.Empty, AppConfig.corePassword);
             Assert.Equal("127.0.0.1", AppConfig.hostName);
             TestSetup.Init();
         }
