@@ -27,65 +27,47 @@ namespace SVNLib
             // Cache key is a plain concatenation with no separator between its parts.
             string key = config.HostName + config.UserName + config.VirtualHost;
             IConnection oldConn;
-            // Check, lock, then check again: a closed connection is dropped and reopened, and only
+            // The check runs under the lock: a closed connection is dropped and reopened, and only
             // one thread creates it.
-            if (dicConnection.TryGetValue(key, out oldConn) && !oldConn.IsOpen)
+            lock (dicConnection)
             {
-                dicConnection.Remove(key);
-                oldConn.Dispose();
-                oldConn = null;
-            }
-            if (oldConn == null)
-            {
-                lock (dicConnection)
+                if (dicConnection.TryGetValue(key, out oldConn) && !oldConn.IsOpen)
                 {
-                    if (dicConnection.TryGetValue(key, out oldConn) && !oldConn.IsOpen)
+                    dicConnection.Remove(key);
+                    oldConn.Dispose();
+                    oldConn = null;
+                }
+                if (oldConn == null)
+                {
+                    // HostName may list several hosts separated by commas; the client tries
+                    // them to connect.
+                    List<string> hostNameArray = config.HostName.Split(',').ToList();
+                    var factory = new ConnectionFactory
                     {
-                        dicConnection.Remove(key);
-                        oldConn.Dispose();
-                        oldConn = null;
-                    }
-                    if (oldConn == null)
-                    {
-                        // HostName may list several hosts separated by commas; the client tries
-                        // them to connect.
-                        List<string> hostNameArray = config.HostName.Split(',').ToList();
-                        var factory = new ConnectionFactory
-                        {
-                            UserName = config.UserName,
-                            Password = config.Password,
-                        };
-                        if (!string.IsNullOrEmpty(config.VirtualHost))
-                            factory.VirtualHost = config.VirtualHost;
-                        oldConn = factory.CreateConnection(hostNameArray, AppConfig.rabbitmqName);
-                        dicConnection[key] = oldConn;
-                    }
+                        UserName = config.UserName,
+                        Password = config.Password,
+                    };
+                    if (!string.IsNullOrEmpty(config.VirtualHost))
+                        factory.VirtualHost = config.VirtualHost;
+                    oldConn = factory.CreateConnection(hostNameArray, AppConfig.rabbitmqName);
+                    dicConnection[key] = oldConn;
                 }
             }
             IModel oldChannel;
             // Channels are keyed only by routing key, so two configs with the same key on
             // different connections would share one entry.
-            if (dicChannel.TryGetValue(config.RoutingKey, out oldChannel) && !oldChannel.IsOpen)
+            lock (dicChannel)
             {
-                dicChannel.Remove(config.RoutingKey);
-                oldChannel.Dispose();
-                oldChannel = null;
-            }
-            if (oldChannel == null)
-            {
-                lock (dicChannel)
+                if (dicChannel.TryGetValue(config.RoutingKey, out oldChannel) && !oldChannel.IsOpen)
                 {
-                    if (dicChannel.TryGetValue(config.RoutingKey, out oldChannel) && !oldChannel.IsOpen)
-                    {
-                        dicChannel.Remove(config.RoutingKey);
-                        oldChannel.Dispose();
-                        oldChannel = null;
-                    }
-                    if (oldChannel == null)
-                    {
-                        oldChannel = oldConn.CreateModel();
-                        dicChannel[config.RoutingKey] = oldChannel;
-                    }
+                    dicChannel.Remove(config.RoutingKey);
+                    oldChannel.Dispose();
+                    oldChannel = null;
+                }
+                if (oldChannel == null)
+                {
+                    oldChannel = oldConn.CreateModel();
+                    dicChannel[config.RoutingKey] = oldChannel;
                 }
             }
             // Exchange, queue and binding are declared on every call; declaring is idempotent but
