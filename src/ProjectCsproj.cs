@@ -59,7 +59,8 @@ namespace SVNLib
             Project pro = ProjectCollection.GlobalProjectCollection.LoadProject(fileName, "14.0");
             if (fileName.EndsWith(".publishproj", StringComparison.CurrentCultureIgnoreCase))
             {
-                var publishFile = Directory.GetFiles(Path.GetDirectoryName(fileName) + "\\App_Data\\PublishProfiles\\", "*.pubxml", SearchOption.TopDirectoryOnly);
+                string publishDir = Path.GetDirectoryName(fileName) + "\\App_Data\\PublishProfiles\\";
+                var publishFile = Directory.Exists(publishDir) ? Directory.GetFiles(publishDir, "*.pubxml", SearchOption.TopDirectoryOnly) : null;
                 if (publishFile != null && publishFile.Length > 0)
                 {
                     Project publishPro = ProjectCollection.GlobalProjectCollection.LoadProject(publishFile[0], "14.0");
@@ -143,13 +144,16 @@ namespace SVNLib
             var xmlReferenceGroup = pro.Items.FindAll(a => (a.ProjectReference != null && a.ProjectReference.Count > 0) || (a.Reference != null && a.Reference.Count > 0));
             if (fileName.EndsWith(".publishproj", StringComparison.CurrentCultureIgnoreCase))
             {
-                var publishFile = Directory.GetFiles(Path.GetDirectoryName(fileName) + "\\App_Data\\PublishProfiles\\", "*.pubxml", SearchOption.TopDirectoryOnly);
+                string publishDir = Path.GetDirectoryName(fileName) + "\\App_Data\\PublishProfiles\\";
+                var publishFile = Directory.Exists(publishDir) ? Directory.GetFiles(publishDir, "*.pubxml", SearchOption.TopDirectoryOnly) : null;
                 if (publishFile != null && publishFile.Length > 0)
                 {
                     ProjectCore publishPro = XmlHelper.XmlDeserializeFromFile<ProjectCore>(publishFile[0], Encoding.UTF8, xmlns);
                     // For a .publishproj the output is publishUrl\bin from the first .pubxml
-                    // profile; with no profile both values stay unset.
-                    OutputPath = Path.Combine(publishPro.Propertys.Find(a => !string.IsNullOrEmpty(a.PublishUrl))?.PublishUrl, "bin");
+                    // profile; with no profile both values stay unset, and OutputPath also when the
+                    // profile has no publishUrl.
+                    string publishUrl = publishPro.Propertys.Find(a => !string.IsNullOrEmpty(a.PublishUrl))?.PublishUrl;
+                    OutputPath = publishUrl == null ? null : Path.Combine(publishUrl, "bin");
                     AssemblyName = publishPro.Propertys.Find(a => !string.IsNullOrEmpty(a.SingleAssemblyName))?.SingleAssemblyName;
                 }
             }
@@ -188,7 +192,7 @@ namespace SVNLib
                         ProjectReference.Add(filepath);
                     }
                 }
-                else if (group.Reference != null && group.Reference.Count > 0)
+                if (group.Reference != null && group.Reference.Count > 0)
                 {
                     foreach (var reference in group.Reference)
                     {

@@ -60,18 +60,19 @@ namespace SVNLib
             {
                 RedirectStandardOutput = true,
                 UseShellExecute = false,
-                Arguments = $"{Path.GetFileName(csproj)} /p:Configuration=Release /consoleloggerparameters:ErrorsOnly /nologo"
+                Arguments = $"\"{Path.GetFileName(csproj)}\" /p:Configuration=Release /consoleloggerparameters:ErrorsOnly /nologo"
             };
 
             //发布工程
             if (csproj.EndsWith(".publishproj", StringComparison.CurrentCultureIgnoreCase))
             {
                 //pubxml在App_Data\PublishProfiles文件夹里
-                var pubfiles = Directory.GetFiles(Path.GetDirectoryName(csproj) + "\\App_Data\\PublishProfiles\\", "*.pubxml", SearchOption.TopDirectoryOnly);
+                string pubdir = Path.GetDirectoryName(csproj) + "\\App_Data\\PublishProfiles\\";
+                var pubfiles = Directory.Exists(pubdir) ? Directory.GetFiles(pubdir, "*.pubxml", SearchOption.TopDirectoryOnly) : null;
                 // Only the first pubxml found is used when several exist.
                 if (pubfiles != null && pubfiles.Length > 0)
                 {
-                    processStartInfo.Arguments = $"{Path.GetFileName(csproj)} /p:DeployOnBuild=true /p:PublishProfile={pubfiles[0]} /p:VisualStudioVersion={"15.0"} /p:Configuration=Release /consoleloggerparameters:ErrorsOnly";
+                    processStartInfo.Arguments = $"\"{Path.GetFileName(csproj)}\" /p:DeployOnBuild=true /p:PublishProfile=\"{pubfiles[0]}\" /p:VisualStudioVersion={"15.0"} /p:Configuration=Release /consoleloggerparameters:ErrorsOnly";
                 }
                 else
                 {
@@ -176,13 +177,14 @@ namespace SVNLib
             // not captured.
             process.OutputDataReceived += new DataReceivedEventHandler(OnDataReceived);
             process.BeginOutputReadLine();
+            // Standard error is drained while the build runs, so a full pipe cannot block it.
+            var err = process.StandardError.ReadToEndAsync();
 
             process.WaitForExit();
             if (process.ExitCode != 0)
             {
-                // Standard error is read only on a nonzero exit code.
-                string err = process.StandardError.ReadToEnd();
-                outMsg.Append(err);
+                // Standard error is kept only on a nonzero exit code.
+                outMsg.Append(err.Result);
             }
             var outLine = outMsg.ToString();
             outMsg.Clear();

@@ -61,5 +61,24 @@ namespace SVNLib.Tests
 
             Assert.True(File.Exists(Path.Combine(dir, "bin/Release/Old.dll")));
         }
+
+        [Fact]
+        public void PublishProjectNeedsAProfileAndIsBuiltWithIt()
+        {
+            string dir = Path.Combine(TestSetup.TempDir(), "web site");
+            string file = Path.Combine(dir, "site.publishproj");
+            TestSetup.Write(file, @"<Project DefaultTargets=""Build"" xmlns=""http://schemas.microsoft.com/developer/msbuild/2003"">
+  <Target Name=""Build""><Error Condition=""!Exists('$(PublishProfile)')"" Text=""no profile"" /></Target>
+</Project>");
+            new CsprojHandler().Load(file);
+            string errorMessage = string.Empty;
+
+            Assert.False(Utility.Compile(false, file, ref errorMessage));
+            Assert.Equal("未找到发布文件（pubxml）", errorMessage);
+
+            TestSetup.Write(Path.Combine(dir, "App_Data/PublishProfiles/Release.pubxml"), "<Project />");
+            errorMessage = string.Empty;
+            Assert.True(Utility.Compile(false, file, ref errorMessage), errorMessage);
+        }
     }
 }

@@ -69,5 +69,23 @@ namespace SVNLib.Tests
             Assert.Equal("App_Web_site", project.AssemblyName);
             Assert.Equal("/srv/site/bin", TestSetup.Norm(project.OutputPath));
         }
+
+        [Fact]
+        public void PublishProjectWithoutProfileOrPublishUrlLeavesOutputPathUnset()
+        {
+            string dir = TestSetup.TempDir();
+            string file = Path.Combine(dir, "website.publishproj");
+            File.WriteAllText(file, $@"<Project ToolsVersion=""4.0"" xmlns=""{Ns}""><PropertyGroup><ProjectGuid>x</ProjectGuid></PropertyGroup></Project>");
+            var project = new ProjectCsproj("site");
+            project.LoadProjectCsproj(file);
+            Assert.Null(project.OutputPath);
+
+            Directory.CreateDirectory(Path.Combine(dir, "App_Data/PublishProfiles"));
+            File.WriteAllText(Path.Combine(dir, "App_Data/PublishProfiles/Release.pubxml"), $@"<Project ToolsVersion=""4.0"" xmlns=""{Ns}""><PropertyGroup><SingleAssemblyName>App_Web_site</SingleAssemblyName></PropertyGroup></Project>");
+            project.LoadProjectCsproj(file);
+
+            Assert.Equal("App_Web_site", project.AssemblyName);
+            Assert.Null(project.OutputPath);
+        }
     }
 }
