@@ -112,7 +112,7 @@ namespace SVNLib
                 sql += " updatetime=@updatetime";
                 sql += " WHERE logid=@logid";
                 var param = new DynamicParameters(loginfo);
-                param.Add("updatetime", DateTime.Now.ToString());
+                param.Add("updatetime", DateTime.Now);
                 // Returns the number of matched rows; 0 when logid does not exist.
                 int count = conn.Execute(sql, param);
                 conn.Close();

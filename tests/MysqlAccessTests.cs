@@ -1,8 +1,10 @@
 using System;
 using System.Configuration;
+using System.Globalization;
 using System.Linq;
 using Dapper;
 using MySql.Data.MySqlClient;
+using System.Threading;
 using SVNLib.Model;
 using Xunit;
 
@@ -47,8 +49,17 @@ namespace SVNLib.Tests
         public void EditChangesOnlyTheGivenFields()
         {
             long id = Seed((1, 1))[0];
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("en-GB");
 
-            Assert.Equal(1, db.EditLoginfo(new monitor_loginfo { logid = id, status = 3, solutionremark = "已处理" }));
+            try
+            {
+                Assert.Equal(1, db.EditLoginfo(new monitor_loginfo { logid = id, status = 3, solutionremark = "已处理" }));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
 
             var row = db.GetMonitorLogList(new monitor_loginfo { logid = id }).Single();
             Assert.Equal(3, row.status);
