@@ -163,6 +163,9 @@ namespace SVNLib
                 }
                 // Removes the comma left by the last included field.
                 sql = sql.TrimEnd(',');
+                // No field to change leaves the row as it is.
+                if (sql.EndsWith("SET"))
+                    return 0;
                 sql += " WHERE Id=@Id";
                 int result = conn.Execute(sql.ToString(), commit);
                 conn.Close();

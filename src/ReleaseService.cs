@@ -159,8 +159,13 @@ namespace SVNLib
             catch(Exception ex)
             {
                 // An exception thrown here is logged with revision 0, so it is not tied to the
-                // commit's own log.
+                // commit's own log, and recorded as a failure where the database still answers.
                 Utility.WriteLogTxt(ex.Message + ex.StackTrace, 0, 0);
+                try
+                {
+                    db.EditPostCommit(new PostCommit { Id = commit.Id, Status = 3, ErrorMessage = ex.Message });
+                }
+                catch (Exception) { }
             }
             finally
             {
@@ -413,6 +418,8 @@ namespace SVNLib
                             Utility.WriteLogTxt("清理目录出错：" + ex1.Message, commit.Revision, 0);
                         }
                     });
+                    // A fetch cut short is a failure, not the files updated so far.
+                    return null;
                 }
                 Utility.WriteLogTxt("获取文件成功", commit.Revision);
                 // An empty result becomes null, which Start treats as a fetch failure.
@@ -585,9 +592,9 @@ namespace SVNLib
                 foreach (var item in fileList.FindAll(a => !a.EndsWith(".cs", StringComparison.CurrentCultureIgnoreCase) && !a.EndsWith(".dll", StringComparison.CurrentCultureIgnoreCase) &&  !a.EndsWith(".csproj", StringComparison.CurrentCultureIgnoreCase)))
                 {
                     Utility.WriteLogTxt("开始发布静态文件：" + item, commit.Revision);
-                    // Unlike Compile, this takes the first project whose directory prefixes the
-                    // file, not the longest match.
-                    string cspro = CsprojHandler.ProjectDictionary.Keys.Where(a => item.StartsWith(Path.GetDirectoryName(a), StringComparison.CurrentCultureIgnoreCase)).FirstOrDefault();
+                    // As in Compile, the project whose directory prefixes the file with the longest
+                    // path, so a nested project wins over its parent.
+                    string cspro = CsprojHandler.ProjectDictionary.Keys.Where(a => item.StartsWith(Path.GetDirectoryName(a), StringComparison.CurrentCultureIgnoreCase)).OrderByDescending(a => a.Length).FirstOrDefault();
                     if (!string.IsNullOrEmpty(cspro))
                     {
                         ProjectCsproj project;
@@ -823,16 +830,16 @@ namespace SVNLib
 
         /// <summary>
         /// Deploys each touched release according to its type. Failure is signaled only through
-        /// errorMessage; the return value is always true.
+        /// errorMessage, which gathers the errors of every release; the return value is always true.
         /// </summary>
         public bool ReleaseToLocal(PostCommit commit, List<string> releaseList, ref string errorMessage)
         {
+            string errors = string.Empty;
             try
             {
                 foreach (var item in releaseList)
                 {
-                    // Reset for every release, so a copy error on an earlier release is cleared
-                    // unless a later step sets it again.
+                    // Reset for every release; the errors of earlier releases are kept in errors.
                     errorMessage = string.Empty;
                     ProjectRelease release = MssqlAccess.ReleaseList.Find(a => string.Compare(a.ReleaseName, item,true) == 0);
                     //发布服务
@@ -896,14 +903,15 @@ namespace SVNLib
                     }
                     else if (release.ReleaseType == 3) // 核心
                     {
-                        // The zip stream is closed only after a successful upload. If the upload
-                        // throws, the stream is left open.
-                        Stream stream = ZipHelper.ZipDirectory(FileHandler.GetReleaseRootDir(item));
-                        if(!sftp.IsConnected)
-                            sftp.Connect();
-                        sftp.UploadFile(stream, release.LocalTest + "/" + release.ReleaseName+".zip");
-                        stream.Flush();
-                        stream.Close();
+                        // The zip stream is closed after the upload, also when it throws.
+                        using (Stream stream = ZipHelper.ZipDirectory(FileHandler.GetReleaseRootDir(item)))
+                        {
+                            if(!sftp.IsConnected)
+                                sftp.Connect();
+                            sftp.UploadFile(stream, release.LocalTest + "/" + release.ReleaseName+".zip");
+                            stream.Flush();
+                            stream.Close();
+                        }
                         if(!ssh.IsConnected)
                             ssh.Connect();
                         // Both arguments are quoted for the remote shell. The command's output and
@@ -915,7 +923,9 @@ namespace SVNLib
                         FileHandler.CopyDirExt(FileHandler.GetReleaseRootDir(item), release.LocalTest, ref errorMessage);
                     }
                     RabbitMQClient.Send(commit.Author, new Result { Time = DateTime.Now, StatusCode = 4, Message = "发布完成：" + item });
+                    errors += errorMessage;
                 }
+                errorMessage = errors;
 
                 // Status 4 is written only after every release has been deployed without an
                 // exception.

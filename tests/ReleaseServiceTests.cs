@@ -117,6 +117,21 @@ namespace SVNLib.Tests
         }
 
         [Fact]
+        public void StaticFileBelongsToTheInnermostProject()
+        {
+            string dir = TestSetup.Release;
+            CsprojHandler.ProjectDictionary.Clear();
+            new CsprojHandler().Load(dir + "/Site.csproj");
+            new CsprojHandler().Load(dir + "/Api/Api.csproj");
+            string errorMessage = string.Empty;
+
+            // '/' joins the path, so under Mono the file is under both project folders.
+            var releases = new ReleaseService().ReleaseToRoot(new PostCommit(), new List<string> { dir + "/Api/x.js" }, new List<string>(), ref errorMessage);
+
+            Assert.Empty(releases);
+        }
+
+        [Fact]
         public void ReleaseAllToRootCopiesEverythingFirstThenOnlyChanges()
         {
             string csproj = TestSetup.Full + "/Full.csproj", full = "Full" + TestSetup.RunId;
@@ -164,6 +179,20 @@ namespace SVNLib.Tests
             string localTest = MssqlAccess.ReleaseList.Single(a => a.ReleaseName == svc).LocalTest;
             Assert.Equal("svc", File.ReadAllText(Path.Combine(localTest, "Svc.dll")));
             Assert.Equal("js", File.ReadAllText(Path.Combine(localTest, "js/a.js")));
+        }
+
+        [Fact]
+        public void CopyErrorOfAnEarlierReleaseIsKept()
+        {
+            string site = "Site" + TestSetup.RunId, full = "Full" + TestSetup.RunId;
+            TestSetup.Write(FileHandler.GetReleaseRootDir(site) + "blocked.js", "x");
+            // In the first release's LocalTest the file is a link to a share that is gone.
+            TestSetup.Run("ln", "-sfn /nonexistent/blocked.js " + Path.Combine(MssqlAccess.ReleaseList.Single(a => a.ReleaseName == site).LocalTest, "blocked.js"));
+            string errorMessage = string.Empty;
+
+            new ReleaseService().ReleaseToLocal(new PostCommit(), new List<string> { site, full }, ref errorMessage);
+
+            Assert.NotEqual(string.Empty, errorMessage);
         }
 
         [Fact]

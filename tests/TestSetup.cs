@@ -113,7 +113,7 @@ namespace SVNLib.Tests
             Run("svn", "commit -q --username " + Author + " -m \"" + message + "\" " + dir);
         }
 
-        private static void Run(string program, string arguments)
+        public static void Run(string program, string arguments)
         {
             var info = new ProcessStartInfo(program, arguments) { UseShellExecute = false };
             info.EnvironmentVariables["LC_ALL"] = "C.UTF-8";
