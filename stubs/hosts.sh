@@ -71,6 +71,8 @@ if [ ! -f "$tls/smtp.key" ]; then
   openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=smtp.ym.163.com \
     -addext subjectAltName=DNS:smtp.ym.163.com -keyout "$tls/smtp.key" -out "$tls/smtp.crt" 2>/dev/null
   cp "$tls/smtp.crt" /usr/local/share/ca-certificates/svnlib-smtp.crt
+  # cert-sync adds but never replaces: drop the copy of an earlier certificate first.
+  rm -f /usr/share/.mono/new-certs/Trust/"$(openssl x509 -noout -subject_hash -in "$tls/smtp.crt")".*
   update-ca-certificates >/dev/null 2>&1
 fi
 if ! answers 25; then

@@ -185,9 +185,8 @@ namespace SVNLib.Tests
         public void CopyErrorOfAnEarlierReleaseIsKept()
         {
             string site = "Site" + TestSetup.RunId, full = "Full" + TestSetup.RunId;
-            TestSetup.Write(FileHandler.GetReleaseRootDir(site) + "blocked.js", "x");
-            // In the first release's LocalTest the file is a link to a share that is gone.
-            TestSetup.Run("ln", "-sfn /nonexistent/blocked.js " + Path.Combine(MssqlAccess.ReleaseList.Single(a => a.ReleaseName == site).LocalTest, "blocked.js"));
+            // The first release holds a link to a share that is gone, so copying it fails.
+            TestSetup.Run("ln", "-sfn /nonexistent/blocked.js " + TestSetup.Norm(FileHandler.GetReleaseRootDir(site)) + "/blocked.js");
             string errorMessage = string.Empty;
 
             new ReleaseService().ReleaseToLocal(new PostCommit(), new List<string> { site, full }, ref errorMessage);
