@@ -2,9 +2,9 @@ using System;
 using System.Configuration;
 using System.Globalization;
 using System.Linq;
+using System.Threading;
 using Dapper;
 using MySql.Data.MySqlClient;
-using System.Threading;
 using SVNLib.Model;
 using Xunit;
 
