@@ -26,18 +26,18 @@ namespace SVNLib
         {
             // Cache key is a plain concatenation with no separator between its parts.
             string key = config.HostName + config.UserName + config.VirtualHost;
-            IConnection oldConn;
+            IConnection connection;
             // The check runs under the lock: a closed connection is dropped and reopened, and only
             // one thread creates it.
             lock (dicConnection)
             {
-                if (dicConnection.TryGetValue(key, out oldConn) && !oldConn.IsOpen)
+                if (dicConnection.TryGetValue(key, out connection) && !connection.IsOpen)
                 {
                     dicConnection.Remove(key);
-                    oldConn.Dispose();
-                    oldConn = null;
+                    connection.Dispose();
+                    connection = null;
                 }
-                if (oldConn == null)
+                if (connection == null)
                 {
                     // HostName may list several hosts separated by commas; the client tries
                     // them to connect.
@@ -49,33 +49,33 @@ namespace SVNLib
                     };
                     if (!string.IsNullOrEmpty(config.VirtualHost))
                         factory.VirtualHost = config.VirtualHost;
-                    oldConn = factory.CreateConnection(hostNameArray, AppConfig.rabbitmqName);
-                    dicConnection[key] = oldConn;
+                    connection = factory.CreateConnection(hostNameArray, AppConfig.rabbitmqName);
+                    dicConnection[key] = connection;
                 }
             }
-            IModel oldChannel;
+            IModel channel;
             // Channels are keyed only by routing key, so two configs with the same key on
             // different connections would share one entry.
             lock (dicChannel)
             {
-                if (dicChannel.TryGetValue(config.RoutingKey, out oldChannel) && !oldChannel.IsOpen)
+                if (dicChannel.TryGetValue(config.RoutingKey, out channel) && !channel.IsOpen)
                 {
                     dicChannel.Remove(config.RoutingKey);
-                    oldChannel.Dispose();
-                    oldChannel = null;
+                    channel.Dispose();
+                    channel = null;
                 }
-                if (oldChannel == null)
+                if (channel == null)
                 {
-                    oldChannel = oldConn.CreateModel();
-                    dicChannel[config.RoutingKey] = oldChannel;
+                    channel = connection.CreateModel();
+                    dicChannel[config.RoutingKey] = channel;
                 }
             }
             // Exchange, queue and binding are declared on every call; declaring is idempotent but
             // must match existing settings, or the broker closes the channel.
-            oldChannel.ExchangeDeclare(config.ExchangeName, config.ExchangeType, config.Durable, false, null);
-            oldChannel.QueueDeclare(config.QueueName, config.Durable, false, false, null);
-            oldChannel.QueueBind(config.QueueName, config.ExchangeName, config.BindingKey, null);
-            return oldChannel;
+            channel.ExchangeDeclare(config.ExchangeName, config.ExchangeType, config.Durable, false, null);
+            channel.QueueDeclare(config.QueueName, config.Durable, false, false, null);
+            channel.QueueBind(config.QueueName, config.ExchangeName, config.BindingKey, null);
+            return channel;
         }
 
         /// <summary>

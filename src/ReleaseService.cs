@@ -193,8 +193,8 @@ namespace SVNLib
                     Collection<SvnLogEventArgs> list ;
                     // The log is requested for the range revision..revision, so list[0] is that
                     // single revision's entry.
-                    bool bu = svnClient.GetLog(new Uri(url), logArgs, out list) ;
-                    if (!bu || list.Count <= 0)
+                    bool gotLog = svnClient.GetLog(new Uri(url), logArgs, out list) ;
+                    if (!gotLog || list.Count <= 0)
                     {
                         Utility.WriteLogTxt("获取日志出错", commit.Revision, 0);
                         return null;
@@ -252,12 +252,12 @@ namespace SVNLib
                         if (File.Exists(path))
                         {
                             SvnStatusArgs args = new SvnStatusArgs { };
-                            Collection<SvnStatusEventArgs> svnu;
-                            if (svnClient.GetStatus(path, args, out svnu) && svnu.Count > 0)
+                            Collection<SvnStatusEventArgs> statuses;
+                            if (svnClient.GetStatus(path, args, out statuses) && statuses.Count > 0)
                             {
                                 // A file with local edits is deleted, so the update below restores
                                 // the repository content instead of merging into it.
-                                if (svnu[0].LocalNodeStatus == SvnStatus.Modified)
+                                if (statuses[0].LocalNodeStatus == SvnStatus.Modified)
                                 {
                                     Utility.WriteLogTxt("文件被修改，删除重新获取：" + path, commit.Revision);
                                     try
@@ -365,10 +365,10 @@ namespace SVNLib
                         if (File.Exists(path))
                         {
                             SvnStatusArgs args = new SvnStatusArgs { };
-                            Collection<SvnStatusEventArgs> svnu;
-                            if (svnClient.GetStatus(path, args, out svnu) && svnu.Count > 0)
+                            Collection<SvnStatusEventArgs> statuses;
+                            if (svnClient.GetStatus(path, args, out statuses) && statuses.Count > 0)
                             {
-                                if (svnu[0].LocalNodeStatus == SvnStatus.Modified)
+                                if (statuses[0].LocalNodeStatus == SvnStatus.Modified)
                                 {
                                     Utility.WriteLogTxt("文件被修改，删除重新获取：" + path, commit.Revision);
                                     try
@@ -450,7 +450,7 @@ namespace SVNLib
                     compileList.Add(config);
                 }
             }
-            bool bo = false;
+            bool compiled = false;
             foreach (var item in compileList)
             {
                 Utility.WriteLogTxt("编译文件：" + item, commit.Revision);
@@ -459,10 +459,10 @@ namespace SVNLib
                 // The first argument to Utility.Compile is false for "ok" commits and true
                 // otherwise. The same prefix decides ReleaseToRoot or ReleaseAllToRoot in Start.
                 if (commit.LogMessage.StartsWith("ok", StringComparison.CurrentCultureIgnoreCase))
-                    bo = Utility.Compile(false, item, ref errorMessage);
+                    compiled = Utility.Compile(false, item, ref errorMessage);
                 else
-                    bo = Utility.Compile(true, item, ref errorMessage);
-                if (!bo)
+                    compiled = Utility.Compile(true, item, ref errorMessage);
+                if (!compiled)
                 {
                     Utility.WriteLogTxt("编译出错（" + item + "）：" + errorMessage, commit.Revision, 0);
                     RabbitMQClient.Send(commit.Author, new Result { Time = DateTime.Now, StatusCode = 3, Message = "编译出错（" + item + "）：" + errorMessage });

@@ -48,15 +48,15 @@ namespace SVNLib
 
                 using (var searcher = new ManagementObjectSearcher(management, query))
                 {
-                    var Mobjects = searcher.Get();
+                    var services = searcher.Get();
 
-                    if (Mobjects.Count == 0)
+                    if (services.Count == 0)
                     {
                         msg = "服务:" + serviceName + "不存在";
                         return false;
                     }
 
-                    foreach (ManagementObject serviceObject in Mobjects)
+                    foreach (ManagementObject serviceObject in services)
                     {
                         // The WMI method name is the enum name plus "Service", e.g. Start becomes
                         // StartService; its return code is not checked, so true only means the
