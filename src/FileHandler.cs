@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using System.IO;
-using System.Diagnostics;
 using System.Text.RegularExpressions;
 namespace SVNLib
 {

@@ -13,7 +13,7 @@ namespace SVNLib
         /// <summary>
         /// A missing "ReleaseDB" connection string fails the type initializer for the whole class.
         /// </summary>
-        private static string connString = ConfigurationManager.ConnectionStrings["ReleaseDB"].ConnectionString.ToString();
+        private static string connString = ConfigurationManager.ConnectionStrings["ReleaseDB"].ConnectionString;
 
         private static ProjectConfig config;
         /// <summary>
@@ -167,7 +167,7 @@ namespace SVNLib
                 if (sql.EndsWith("SET"))
                     return 0;
                 sql += " WHERE Id=@Id";
-                int result = conn.Execute(sql.ToString(), commit);
+                int result = conn.Execute(sql, commit);
                 conn.Close();
                 return result;
             }

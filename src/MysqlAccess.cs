@@ -14,7 +14,7 @@ namespace SVNLib
         /// A missing "MonitorDB" connection string fails the type initializer, so no method of this
         /// class can run.
         /// </summary>
-        private static string connString = ConfigurationManager.ConnectionStrings["MonitorDB"].ConnectionString.ToString();
+        private static string connString = ConfigurationManager.ConnectionStrings["MonitorDB"].ConnectionString;
 
         /// <summary>
         /// Zero ids and null or empty filters are skipped; "1=1" lets each filter start with AND.

@@ -49,8 +49,8 @@ namespace SVNLib
         }
 
         /// <summary>
-        /// MSBuild-evaluation loader that the shown code does not call; LoadProject reads the XML
-        /// directly instead.
+        /// MSBuild-evaluation loader that nothing calls; LoadProjectCsproj goes through LoadProject,
+        /// which reads the XML directly instead.
         /// </summary>
         private void LoadProjectOld(string fileName)
         {

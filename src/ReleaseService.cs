@@ -1,5 +1,3 @@
-using MySql.Data.MySqlClient;
-using Newtonsoft.Json;
 using NLog;
 using Renci.SshNet;
 using SharpSvn;
@@ -9,11 +7,9 @@ using SVNLib.Model;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.Data.OleDb;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
-using System.Net.WebSockets;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -109,7 +105,7 @@ namespace SVNLib
                 {
                     // A message longer than 960 characters is cut to its first 950. For example, a
                     // 2000-character build log is stored as 950 characters after the prefix.
-                    postCommit = new PostCommit { Id = commit.Id, Status = 3, ErrorMessage = "编译出错：" + (errorMessage.Length > (500 * 2 - 40) ? errorMessage.Substring(0, 500 * 2 - 50) : errorMessage) };
+                    postCommit = new PostCommit { Id = commit.Id, Status = 3, ErrorMessage = "编译出错：" + (errorMessage.Length > 960 ? errorMessage.Substring(0, 950) : errorMessage) };
                     db.EditPostCommit(postCommit);
                     return;
                 }
@@ -225,7 +221,7 @@ namespace SVNLib
                         commit.Status = 5;
                        
                         postCommit.Status = 5;
-                        postCommit.ErrorMessage = $"文件不发布！";
+                        postCommit.ErrorMessage = "文件不发布！";
                         db.EditPostCommit(postCommit);
 
                         RabbitMQClient.Send(commit.Author, new Result { Time = DateTime.Now, StatusCode = 5, Message = "文件不发布：" + postCommit.LogMessage.Replace("\r\n","") });
@@ -500,12 +496,10 @@ namespace SVNLib
                         Utility.WriteLogTxt("未找到发布项目1：" +item ,commit.Revision);
                         continue;
                     }
-                    string path;
-
-                        // An assembly name that already ends in ".dll" is used as it is, otherwise
-                        // ".dll" is added. For example, OutputPath "bin\Debug" and "Api" give
-                        // "bin\Debug\Api.dll".
-                        path = config.OutputPath + "\\" + config.AssemblyName + (config.AssemblyName.EndsWith(".dll", StringComparison.CurrentCultureIgnoreCase) ? string.Empty : ".dll");
+                    // An assembly name that already ends in ".dll" is used as it is, otherwise
+                    // ".dll" is added. For example, OutputPath "bin\Debug" and "Api" give
+                    // "bin\Debug\Api.dll".
+                    string path = config.OutputPath + "\\" + config.AssemblyName + (config.AssemblyName.EndsWith(".dll", StringComparison.CurrentCultureIgnoreCase) ? string.Empty : ".dll");
                     // 项目有子目录，需要发布
                     if (!string.IsNullOrEmpty(config.ReleaseName))
                     {

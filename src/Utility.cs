@@ -1,13 +1,7 @@
-using NLog;
-using SVNLib.Model;
 using System;
 using System.Text;
 using System.IO;
-using System.IO.Compression;
 using System.Diagnostics;
-using SvnClient = SharpSvn.SvnClient;
-using SVNLib;
-using ICSharpCode.SharpZipLib.Zip;
 
 namespace SVNLib
 {
@@ -72,7 +66,7 @@ namespace SVNLib
                 // Only the first pubxml found is used when several exist.
                 if (pubfiles != null && pubfiles.Length > 0)
                 {
-                    processStartInfo.Arguments = $"\"{Path.GetFileName(csproj)}\" /p:DeployOnBuild=true /p:PublishProfile=\"{pubfiles[0]}\" /p:VisualStudioVersion={"15.0"} /p:Configuration=Release /consoleloggerparameters:ErrorsOnly";
+                    processStartInfo.Arguments = $"\"{Path.GetFileName(csproj)}\" /p:DeployOnBuild=true /p:PublishProfile=\"{pubfiles[0]}\" /p:VisualStudioVersion=15.0 /p:Configuration=Release /consoleloggerparameters:ErrorsOnly";
                 }
                 else
                 {
@@ -158,9 +152,7 @@ namespace SVNLib
                 Arguments = $"/C dotnet build \"{csproj}\" --configuration Release --verbosity minimal --source {AppConfig.nugetPackages}"
             };
 
-            string cmdPath = @"C:\Windows\system32\cmd.exe";
-
-            processStartInfo.FileName = cmdPath;
+            processStartInfo.FileName = @"C:\Windows\system32\cmd.exe";
             processStartInfo.WorkingDirectory = Path.GetDirectoryName(csproj);
             processStartInfo.CreateNoWindow = true;
             var process = new Process

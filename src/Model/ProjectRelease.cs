@@ -1,6 +1,3 @@
-using SVNLib.Xml;
-using System.Xml.Serialization;
-
 namespace SVNLib.Model
 {
     /// <summary>
