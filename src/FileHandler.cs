@@ -295,7 +295,7 @@ namespace SVNLib
                 string[] oldStrArray = new string[m.Groups.Count - 1];
                 for (int i = 1; i < m.Groups.Count; i++)
                 {
-                    oldStrArray.SetValue(m.Groups[i].Value, i - 1);
+                    oldStrArray[i - 1] = m.Groups[i].Value;
                 }
                 // replacement is a composite format string, so literal braces in it must be
                 // doubled.

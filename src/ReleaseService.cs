@@ -562,12 +562,12 @@ namespace SVNLib
                             }
                             else
                             {
-                                foreach (var item2 in release.ProjectReference)
+                                foreach (var reference in release.ProjectReference)
                                 {
                                     // `config` is reused as the out variable here. `path` was
                                     // computed earlier, so the copies below still send this
                                     // compiled project's assembly.
-                                    if (CsprojHandler.ProjectDictionary.TryGetValue(item2, out config))
+                                    if (CsprojHandler.ProjectDictionary.TryGetValue(reference, out config))
                                     {
                                         if(config.ProjectReference.Count(a=>string.Compare(a,item,true)==0) > 0)
                                         {
@@ -651,10 +651,10 @@ namespace SVNLib
                         else
                         {
                             // 配置项目的引用项目包含dll，接口调用场景
-                            foreach (var item2 in config.ProjectReference)
+                            foreach (var reference in config.ProjectReference)
                             {
                                 ProjectCsproj project;
-                                if (CsprojHandler.ProjectDictionary.TryGetValue(item2,out project))
+                                if (CsprojHandler.ProjectDictionary.TryGetValue(reference,out project))
                                 {
                                     if(project.ReferenceDll.Count(a =>string.Compare(a, item,true)==0) > 0)
                                     {
