@@ -59,8 +59,7 @@ namespace SVNLib
             Project pro = ProjectCollection.GlobalProjectCollection.LoadProject(fileName, "14.0");
             if (fileName.EndsWith(".publishproj", StringComparison.CurrentCultureIgnoreCase))
             {
-                string publishDir = Path.GetDirectoryName(fileName) + "\\App_Data\\PublishProfiles\\";
-                var publishFile = Directory.Exists(publishDir) ? Directory.GetFiles(publishDir, "*.pubxml", SearchOption.TopDirectoryOnly) : null;
+                var publishFile = Utility.GetPublishProfiles(fileName);
                 if (publishFile != null && publishFile.Length > 0)
                 {
                     Project publishPro = ProjectCollection.GlobalProjectCollection.LoadProject(publishFile[0], "14.0");
@@ -144,8 +143,7 @@ namespace SVNLib
             var xmlReferenceGroup = pro.Items.FindAll(a => (a.ProjectReference != null && a.ProjectReference.Count > 0) || (a.Reference != null && a.Reference.Count > 0));
             if (fileName.EndsWith(".publishproj", StringComparison.CurrentCultureIgnoreCase))
             {
-                string publishDir = Path.GetDirectoryName(fileName) + "\\App_Data\\PublishProfiles\\";
-                var publishFile = Directory.Exists(publishDir) ? Directory.GetFiles(publishDir, "*.pubxml", SearchOption.TopDirectoryOnly) : null;
+                var publishFile = Utility.GetPublishProfiles(fileName);
                 if (publishFile != null && publishFile.Length > 0)
                 {
                     ProjectCore publishPro = XmlHelper.XmlDeserializeFromFile<ProjectCore>(publishFile[0], Encoding.UTF8, xmlns);

@@ -61,8 +61,7 @@ namespace SVNLib
             if (csproj.EndsWith(".publishproj", StringComparison.CurrentCultureIgnoreCase))
             {
                 //pubxml在App_Data\PublishProfiles文件夹里
-                string pubdir = Path.GetDirectoryName(csproj) + "\\App_Data\\PublishProfiles\\";
-                var pubfiles = Directory.Exists(pubdir) ? Directory.GetFiles(pubdir, "*.pubxml", SearchOption.TopDirectoryOnly) : null;
+                var pubfiles = GetPublishProfiles(csproj);
                 // Only the first pubxml found is used when several exist.
                 if (pubfiles != null && pubfiles.Length > 0)
                 {
@@ -140,6 +139,16 @@ namespace SVNLib
             }
 
             return true;
+        }
+
+        /// <summary>
+        /// The .pubxml profiles in the project's App_Data\PublishProfiles folder, or null when the
+        /// project has no such folder.
+        /// </summary>
+        internal static string[] GetPublishProfiles(string projectFile)
+        {
+            string dir = Path.GetDirectoryName(projectFile) + "\\App_Data\\PublishProfiles\\";
+            return Directory.Exists(dir) ? Directory.GetFiles(dir, "*.pubxml", SearchOption.TopDirectoryOnly) : null;
         }
 
         public static bool CompileCore(bool isAll, string csproj, ref string errorMessage)
