@@ -16,7 +16,8 @@ context.set_ciphers('DEFAULT:@SECLEVEL=0')
 
 
 def authenticate(server, session, envelope, mechanism, auth_data):
-    return AuthResult(success=(auth_data.login, auth_data.password) == (user.encode(), password.encode()))
+    return AuthResult(success=(auth_data.login, auth_data.password) == (user.encode(), password.encode()),
+                      handled=False)
 
 
 loop = asyncio.new_event_loop()
